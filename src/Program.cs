@@ -3,6 +3,7 @@ using CommandLine.Text;
 using DaltaDor.Bootstrapper.Models;
 using DaltaDor.Bootstrapper.ViewModels;
 using DaltaDor.Bootstrapper.Views;
+using DaltaDor.Models.Enumerations;
 using NLog;
 using NLog.Layouts;
 using NLog.Targets;
@@ -12,6 +13,7 @@ using System.Diagnostics;
 using System.Diagnostics.CodeAnalysis;
 using System.IO;
 using System.Linq;
+using System.Security.Principal;
 using System.Threading.Tasks;
 
 namespace DaltaDor.Bootstrapper;
@@ -140,5 +142,42 @@ public static class ProgramHelper
 
 			return fullExecutablePath;
 		}
+	}
+}
+
+public static class Program
+{
+	/// <summary>
+	/// Installs, or with the uninstall switch removes, the per-user Quicksupport without UI; the
+	/// install logic ends the process itself (0 once done, 1 on an error).
+	/// </summary>
+	public static int Main(string[] args)
+	{
+		bool isElevated = new WindowsPrincipal(WindowsIdentity.GetCurrent()).IsInRole(WindowsBuiltInRole.Administrator);
+		ProgramHelper.InitializeLogs("Quicksupport", isElevated);
+		BsOptions options;
+		try
+		{
+			options = new BsOptions(args.ReadCommandLine(), isElevated);
+		}
+		catch (InvalidOperationException ex)
+		{
+			Log.Error(ex, "Invalid command line");
+			Console.Error.WriteLine(ex.Message);
+			return 1;
+		}
+
+		var installingApp = new InstallingApp
+		{
+			ProductCode = "qs",
+			ProductName = "IT Remote Quicksupport",
+			ExeFilename = "itrwqs.exe",
+			ShortcutFilename = "IT Remote Quicksupport.lnk",
+			DllFilename = "itrwqs.dll",
+			UserProfileInstallDir = AppPaths.UserQsProgramDir,
+			Platform = PlatformType.Desktop,
+		};
+		ProgramHelper.RunWithoutUiAsync(installingApp, options).GetAwaiter().GetResult();
+		return 0;
 	}
 }

@@ -29,14 +29,13 @@ namespace DaltaDor.Bootstrapper.Services
         }
 
         /// <summary>
-        /// Combining with a null directory from GetInstalledDir yields just filename, a relative
-        /// path, when no machine-wide shortcut exists.
+        /// Yields just filename, a relative path, when no machine-wide shortcut exists.
         /// </summary>
         internal static string GetInstalledFile(string shorcutFilename, string filename)
         {
             string shortcutDir = GetInstalledDir(shorcutFilename, machineWide: true);
 
-            return Path.Combine(shortcutDir, filename);
+            return Path.Combine(shortcutDir ?? string.Empty, filename);
         }
 
         internal static string GetInstalledDir(string shorcutFilename, bool machineWide)

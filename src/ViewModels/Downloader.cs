@@ -17,6 +17,12 @@ namespace DaltaDor.Bootstrapper.ViewModels
         /// </summary>
         internal event System.Action<byte> DownloadProgress;
 
+        public Downloader(Download download)
+        {
+            this.Download = download;
+            this.BufferSize = 81920;
+        }
+
         /// <summary>
         /// Gets the instance containing the <see cref="DaltaDor.Bootstrapper.ViewModels.Downloader"/> data.
         /// </summary>
