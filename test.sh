@@ -9,8 +9,9 @@ home=$(mktemp -d)
 trap 'rm -rf "$home"' EXIT
 cd "$home"
 status=0
-HOME="$home" MONO_IOMAP=all mono "$packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" \
-    "$root/tests/DaltaDor.Bootstrapper.Tests/bin/Debug/net48/DaltaDor.Bootstrapper.Tests.dll" -xml results.xml || status=$?
+# No app domain: Mono may hang unloading one whose threads still run.
+HOME="$home" MONO_IOMAP=all timeout -k 10 1200 mono "$packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" \
+    "$root/tests/DaltaDor.Bootstrapper.Tests/bin/Debug/net48/DaltaDor.Bootstrapper.Tests.dll" -noappdomain -xml results.xml || status=$?
 python3 - <<'PY' || status=1
 import xml.etree.ElementTree as ET
 a = ET.parse("results.xml").getroot().find("assembly")

@@ -20,8 +20,6 @@ namespace DaltaDor.Bootstrapper.Services
                 key.SetValue("InstallLocation", installDir);
                 key.SetValue("DisplayIcon", iconPath);
                 key.SetValue("UninstallString", "\"" + uninstallExePath + "\" /uninstall");
-                key.SetValue("NoModify", 1);
-                key.SetValue("NoRepair", 1);
             }
             Log.Information("Registered '{Name}' version {Version} in {Hive}", name, version, hive.Name);
         }

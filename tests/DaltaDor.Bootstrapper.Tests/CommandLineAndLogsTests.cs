@@ -41,8 +41,8 @@ namespace DaltaDor.Bootstrapper.Tests
             Assert.Equal("/a/b", new[] { "--gid", "/a/b" }.ReadCommandLine().GroupsIds);
             // Only the first '=' splits.
             Assert.Equal("x=y", new[] { "gid=x=y" }.ReadCommandLine().GroupsIds);
-            // A blank name is dropped with its value; kept, it would end the options ("--").
-            Assert.True(new[] { " =x", "/u" }.ReadCommandLine().Uninstall);
+            // A blank name is dropped with its value.
+            Assert.False(new[] { "=--uninstall", " =-u" }.ReadCommandLine().Uninstall);
 
             Assert.True(new[] { "a", "--Quiet" }.Exists("quiet"));
             Assert.True(new[] { "/quiet" }.Exists("quiet"));

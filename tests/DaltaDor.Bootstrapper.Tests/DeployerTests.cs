@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using DaltaDor.Bootstrapper.Models;
 using DaltaDor.Bootstrapper.Services;
 using DaltaDor.Bootstrapper.ViewModels;
+using Microsoft.Win32;
 using Xunit;
 using Architecture = DaltaDor.Models.Enumerations.Architecture;
 
@@ -18,15 +19,22 @@ namespace DaltaDor.Bootstrapper.Tests
     {
         private readonly string temp = TestHelpers.NewTempDir();
         private readonly Deployer deployer = new Deployer();
+        private Action cleanup = () => { };
 
         [Fact]
         public async Task MsiGetsTheOptionsPropertiesAndIsUninstalledByProductCode()
         {
             var logs = TestHelpers.CaptureLogs();
             string msi = Path.Combine(this.temp, "agent.msi");
-            File.WriteAllText(msi, "ProductCode={" + Guid.NewGuid() + "}\nProductName=IT Remote Deployment Agent\nProductVersion=2.1.0\n");
+            string productCode = "{" + Guid.NewGuid().ToString().ToUpperInvariant() + "}";
+            File.WriteAllText(msi, "ProductCode=" + productCode + "\nProductName=IT Remote Deployment Agent\nProductVersion=2.1.0\n");
             var cid = Guid.NewGuid();
             string properties = "with MSI properties 'REBOOT=ReallySuppress MSIRMSHUTDOWN=2";
+            this.cleanup = () =>
+            {
+                Registry.CurrentUser.DeleteSubKeyTree(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\" + productCode, false);
+                Registry.LocalMachine.DeleteSubKeyTree(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\" + productCode, false);
+            };
 
             await this.deployer.DeployInstallerAsync(msi, new BsOptions(new BsArguments { CompanyId = cid, GroupsIds = "g1" }, true), "ag", CancellationToken.None);
             Assert.Contains(logs.Logs, l => l.EndsWith(properties + " ALLUSERS=0 CID=" + cid + " GID=g1'"));
@@ -71,6 +79,7 @@ namespace DaltaDor.Bootstrapper.Tests
             Assert.Contains("#3", failed.Message);
             // -1 (restart pending) is tolerated; no process can end with it here.
             await this.deployer.ExecuteWithTimeoutAsync(Task.FromResult(-1), CancellationToken.None, TimeSpan.FromSeconds(10));
+            await Assert.ThrowsAsync<InvalidOperationException>(() => this.deployer.ExecuteWithTimeoutAsync(Task.FromResult(-2), CancellationToken.None, TimeSpan.FromSeconds(10)));
             await Assert.ThrowsAsync<TimeoutException>(() => this.deployer.ExecuteWithTimeoutAsync(new TaskCompletionSource<int>().Task, CancellationToken.None, TimeSpan.FromMilliseconds(50)));
         }
 
@@ -100,6 +109,7 @@ namespace DaltaDor.Bootstrapper.Tests
 
         public void Dispose()
         {
+            this.cleanup();
             Directory.Delete(this.temp, true);
         }
     }

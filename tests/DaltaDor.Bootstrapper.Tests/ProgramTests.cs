@@ -39,7 +39,7 @@ namespace DaltaDor.Bootstrapper.Tests
         private int RunProgram(string serverUrl, string args = "")
         {
             string programDir = Path.Combine(this.home, "program");
-            TestHelpers.CopyDir(AppDomain.CurrentDomain.BaseDirectory, programDir);
+            TestHelpers.CopyDir(TestHelpers.BinDir, programDir);
             File.WriteAllText(Path.Combine(programDir, "DaltaDor.Bootstrapper.exe.config"),
                 "<configuration><appSettings><add key=\"SoftwareApiUrl\" value=\"" + serverUrl + "\" /></appSettings></configuration>");
             var environment = new Dictionary<string, string> { { "HOME", this.home }, { "MONO_IOMAP", "all" } };
