@@ -498,14 +498,8 @@ namespace DaltaDor.Bootstrapper.ViewModels
             Log.Information(download.ToString());
             using (Downloader downloader = new Downloader(download))
             {
-                byte lastProgress = 0;
                 downloader.DownloadProgress += (progress) =>
                 {
-                    if (progress != lastProgress)
-                    {
-                        lastProgress = progress;
-                        Log.Debug("[{ProductCode}] Downloaded {Progress}%", download.ProductCode, progress);
-                    }
                     this.view.StepPercent = progress;
                     this.UpdatePercentage(progress * this.phaseLength / 100);
                 };
