@@ -15,7 +15,7 @@ namespace DaltaDor.Bootstrapper.Services
         /// Start the installation of the given MSI package, or its uninstallation when requested by the options.
         /// The method doesn't seems to really await the end of the deployment. At least it seems to terminate before the deployed service does.
         /// </summary>
-        /// <param name="packagePath">Package full path.</param>
+        /// <param name="packagePath">Package full path, or the product code of an uninstall.</param>
         /// <param name="options">Optional options. May contain company id and groups ids</param>
         /// <returns>Exit code. 0 for success, non-zero for failure.</returns>
         static internal async Task<int> StartAndWaitAsync(
@@ -36,7 +36,7 @@ namespace DaltaDor.Bootstrapper.Services
                 fullPackagePath = Path.GetFullPath(packagePath);
             }
 
-            if (!File.Exists(fullPackagePath))
+            if (!File.Exists(fullPackagePath) && !(options != null && options.IsAnUninstall && Guid.TryParse(fullPackagePath, out _)))
             {
                 Log.Error("MsiLauncher: MSI package not found: {Path}", fullPackagePath);
                 return -1;
@@ -250,7 +250,7 @@ namespace DaltaDor.Bootstrapper.Services
             {
                 using (var database = new Database(msiPath, DatabaseOpenMode.ReadOnly))
                 {
-                    var view = database.OpenView("SELECT `Value` FROM `Property` WHERE `Property`='ProductCode'");
+                    using var view = database.OpenView("SELECT `Value` FROM `Property` WHERE `Property`='ProductCode'");
                     view.Execute();
                     var record = view.Fetch();
                     if (record == null)

@@ -216,7 +216,7 @@ namespace DaltaDor.Bootstrapper.ViewModels
                     this.mainPackage = await client.ReadPackageInfosAsync(installingApp.ProductCode, installingApp.Platform, this.cts.Token);
 
                     // On calcule le nombre de phases que l'on doit y passer pour aller jusqu'au complet lancement du produit
-                    this.PhasesCount = (this.mainPackage.Deps.Count * 2);
+                    this.PhasesCount = ((this.mainPackage.Deps.Count + 1) * 2);
                     this.phaseLength = Convert.ToInt32(80 / this.PhasesCount);
                     this.CurrentPhase = 0;
                     this.view.TotalPercent = globalProgressMargin;
@@ -361,12 +361,19 @@ namespace DaltaDor.Bootstrapper.ViewModels
             }
             catch (Exception ex)
             {
-                CurrentPhase--;
+                if (CurrentPhase > 0)
+                {
+                    CurrentPhase--;
+                }
                 Log.Error(ex, $"[{productName}] Version {neededVersion} install failed");
                 // Si le téléchargement du zip a échoué alors, et seulement alors, on le rejoue avec l'exe.
                 if (!options.IsRunningElevated && productCode == "qs" && !avoidInstaller)
                 {
                     await DownloadAndDeployAsync(productCode, productName, neededVersion, true, ct);
+                }
+                else
+                {
+                    throw;
                 }
             }
         }
@@ -435,7 +442,6 @@ namespace DaltaDor.Bootstrapper.ViewModels
                 {
                     // La version est déja installé, ou une version plus récente l'est.
                     Log.Information("[" + productName + "] No need to download/install " + productCode);
-                    this.CurrentPhase += 2;
                     return true;
                 }
             }

@@ -44,13 +44,13 @@ namespace DaltaDor.Bootstrapper.ViewModels
 
         public async Task DownloadAsync(string filePath, System.Threading.CancellationToken cancellationToken)
         {
-            if (this.Download.Uri == null)
+            if (this.Download?.Uri == null)
             {
                 throw new System.ArgumentNullException(
                     @"No download Uri located. Please call 'LocateAsync' first.");
             }
 
-            var response = await this.HttpClient.GetAsync(
+            using var response = await this.HttpClient.GetAsync(
                 this.Download.Uri,
                 HttpCompletionOption.ResponseHeadersRead,
                 cancellationToken);

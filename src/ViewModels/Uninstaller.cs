@@ -3,6 +3,7 @@ namespace DaltaDor.Bootstrapper.ViewModels
     using Services;
     using System;
     using System.Collections.Generic;
+    using System.Linq;
     using System.Runtime.InteropServices;
     using System.Text;
     using System.Threading.Tasks;
@@ -27,7 +28,7 @@ namespace DaltaDor.Bootstrapper.ViewModels
         /// <returns>A task</returns>
         internal static async Task UninstallMsiAsync(Guid upgradeCode, System.Threading.CancellationToken token)
         {
-            foreach (var productCode in GetProductCodesByUpgradeCode(upgradeCode))
+            foreach (var productCode in GetProductCodesByUpgradeCode(upgradeCode).ToList())
             {
                 if (token.IsCancellationRequested)
                     return;

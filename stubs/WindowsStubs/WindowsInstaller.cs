@@ -134,7 +134,7 @@ namespace WixToolset.Dtf.WindowsInstaller
         }
     }
 
-    public class View
+    public class View : IDisposable
     {
         private readonly IEnumerable<string> values;
         private IEnumerator<string> cursor;
@@ -152,6 +152,10 @@ namespace WixToolset.Dtf.WindowsInstaller
         public Record Fetch()
         {
             return this.cursor.MoveNext() ? new Record(this.cursor.Current) : null;
+        }
+
+        public void Dispose()
+        {
         }
     }
 

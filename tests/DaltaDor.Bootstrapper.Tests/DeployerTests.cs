@@ -47,6 +47,11 @@ namespace DaltaDor.Bootstrapper.Tests
 
             await this.deployer.DeployInstallerAsync(msi, new BsOptions(new BsArguments { Uninstall = true }, false), "ag", CancellationToken.None);
             Assert.Null(AlreadyInstalled.InstalledVersion("ag", Architecture.X64, "none.lnk"));
+
+            await this.deployer.DeployInstallerAsync(msi, new BsOptions(new BsArguments(), false), "ag", CancellationToken.None);
+            var uninstall = new BsOptions(new BsArguments { Uninstall = true }, false);
+            Assert.Equal(0, await MsiLauncher.StartAndWaitAsync("ag", productCode, uninstall, TimeSpan.FromSeconds(10)));
+            Assert.Null(AlreadyInstalled.InstalledVersion("ag", Architecture.X64, "none.lnk"));
         }
 
         [Fact]

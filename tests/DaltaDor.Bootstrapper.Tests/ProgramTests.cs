@@ -46,6 +46,19 @@ namespace DaltaDor.Bootstrapper.Tests
             return TestHelpers.Run("mono", "\"" + Path.Combine(programDir, "DaltaDor.Bootstrapper.exe") + "\" " + args, this.home, environment).ExitCode;
         }
 
+        private static string ProgramLog => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "IT Remote", "Logs", "Quicksupport-bs.log");
+
+        private static long LogLength => File.Exists(ProgramLog) ? new FileInfo(ProgramLog).Length : 0;
+
+        private static string LoggedSince(long before)
+        {
+            using (var reader = new StreamReader(new FileStream(ProgramLog, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+            {
+                reader.BaseStream.Seek(before, SeekOrigin.Begin);
+                return reader.ReadToEnd();
+            }
+        }
+
         private static int Located(StubServer server) => server.Requests.Count(r => r != null && r.StartsWith("POST /api/locate"));
 
         [Fact]
@@ -71,6 +84,29 @@ namespace DaltaDor.Bootstrapper.Tests
         }
 
         [Fact]
+        public void ProductWithoutDependencyInstallsAndAFailedDependencyFailsTheRun()
+        {
+            using (var server = new StubServer("[{ \"Name\": \"qs\", \"Version\": \"1.0.0\" }]", ("qs/1.0.0/qs", TestHelpers.SamplePackage("qs/1.0.0/qs"))))
+            {
+                Assert.Equal(0, this.RunProgram(server.Url));
+                Assert.True(File.Exists(Path.Combine(this.InstallDir, "itrwqs.exe")));
+            }
+            string manifest = "[{ \"Name\": \"qs\", \"Version\": \"1.0.0\", \"Deps\": { \"vcr\": \"14.40\" } }]";
+            // A vcr zip that is no zip fails in its deployment.
+            using (var server = new StubServer(manifest, ("vcr/14.40/vcr.zip", TestHelpers.SamplePackage("net/8.0.11/dotnet-install.ps1"))))
+            {
+                Assert.Equal(1, this.RunProgram(server.Url));
+            }
+            // No vcr is served: its download fails.
+            using (var server = new StubServer(manifest))
+            {
+                long before = LogLength;
+                Assert.Equal(1, this.RunProgram(server.Url));
+                Assert.Contains("[ERROR] [Visual C++ 2015-2022 Redistributable] Version 14.40 install failed", LoggedSince(before));
+            }
+        }
+
+        [Fact]
         public void UninstallRemovesThePerUserInstall()
         {
             using (var server = QsServer())
@@ -90,8 +126,7 @@ namespace DaltaDor.Bootstrapper.Tests
         [Fact]
         public void UnreachableServerIsLoggedAndExitsWithOne()
         {
-            string log = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "IT Remote", "Logs", "Quicksupport-bs.log");
-            long before = File.Exists(log) ? new FileInfo(log).Length : 0;
+            long before = LogLength;
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
             int closedPort = ((IPEndPoint)probe.LocalEndpoint).Port;
@@ -99,13 +134,9 @@ namespace DaltaDor.Bootstrapper.Tests
 
             Assert.Equal(1, this.RunProgram("http://127.0.0.1:" + closedPort + "/api/"));
 
-            using (var reader = new StreamReader(new FileStream(log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
-            {
-                reader.BaseStream.Seek(before, SeekOrigin.Begin);
-                string logged = reader.ReadToEnd();
-                Assert.Contains("[ERROR] Bootstraper process", logged);
-                Assert.Contains("HttpRequestException", logged);
-            }
+            string logged = LoggedSince(before);
+            Assert.Contains("[ERROR] Bootstraper process", logged);
+            Assert.Contains("HttpRequestException", logged);
             Assert.False(Directory.Exists(this.InstallDir));
         }
 

@@ -94,6 +94,10 @@ namespace DaltaDor.Bootstrapper.Tests
             {
                 await Assert.ThrowsAsync<ArgumentNullException>(() => downloader.DownloadAsync(Path.Combine(this.temp, "none"), CancellationToken.None));
             }
+            using (var downloader = new Downloader(null))
+            {
+                await Assert.ThrowsAsync<ArgumentNullException>(() => downloader.DownloadAsync(Path.Combine(this.temp, "none"), CancellationToken.None));
+            }
         }
 
         private string Zip(string package)
