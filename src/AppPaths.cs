@@ -29,14 +29,14 @@ namespace DaltaDor.Bootstrapper
         /// <summary>
         /// Start-menu Programs folder for the current user only.
         /// </summary>
-        public static string UserStartMenuShorcutsDir { get; } = Path.Combine(
+        public static string UserStartMenuShortcutsDir { get; } = Path.Combine(
                         Environment.GetFolderPath(Environment.SpecialFolder.StartMenu),
                         @"Programs");
 
         /// <summary>
         /// All-users Start-menu Programs folder; writing here normally needs administrator rights.
         /// </summary>
-        public static string MachineStartMenuShorcutsDir { get; } = Path.Combine(
+        public static string MachineStartMenuShortcutsDir { get; } = Path.Combine(
                           Environment.GetFolderPath(Environment.SpecialFolder.CommonStartMenu),
                           @"Programs");
     }

@@ -47,7 +47,7 @@ namespace DaltaDor.Bootstrapper.Services
         {
             KillAll(Path.Combine(dir, exeFilename), exeFilename);
             Shortcuts.Delete(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), shortcutFilename));
-            Shortcuts.Delete(Path.Combine(AppPaths.UserStartMenuShorcutsDir, shortcutFilename));
+            Shortcuts.Delete(Path.Combine(AppPaths.UserStartMenuShortcutsDir, shortcutFilename));
             if (!Directory.Exists(dir))
             {
                 return;

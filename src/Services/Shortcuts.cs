@@ -31,18 +31,18 @@ namespace DaltaDor.Bootstrapper.Services
         /// <summary>
         /// Yields just filename, a relative path, when no machine-wide shortcut exists.
         /// </summary>
-        internal static string GetInstalledFile(string shorcutFilename, string filename)
+        internal static string GetInstalledFile(string shortcutFilename, string filename)
         {
-            string shortcutDir = GetInstalledDir(shorcutFilename, machineWide: true);
+            string shortcutDir = GetInstalledDir(shortcutFilename, machineWide: true);
 
             return Path.Combine(shortcutDir ?? string.Empty, filename);
         }
 
-        internal static string GetInstalledDir(string shorcutFilename, bool machineWide)
+        internal static string GetInstalledDir(string shortcutFilename, bool machineWide)
         {
             // GetShortcutFullPath already returns null for a missing file; File.Exists(null) is
             // false, so the check below also covers that case.
-            string fullpath = GetShortcutFullPath(shorcutFilename, machineWide);
+            string fullpath = GetShortcutFullPath(shortcutFilename, machineWide);
 
             if (File.Exists(fullpath))
             {
@@ -57,17 +57,17 @@ namespace DaltaDor.Bootstrapper.Services
         /// <summary>
         /// Returns null rather than a path when the shortcut file does not exist.
         /// </summary>
-        internal static string GetShortcutFullPath(string shorcutFilename, bool machineWide)
+        internal static string GetShortcutFullPath(string shortcutFilename, bool machineWide)
         {
             string fullpath;
 
             if (machineWide)
             {
-                fullpath = Path.Combine(AppPaths.MachineStartMenuShorcutsDir, shorcutFilename);
+                fullpath = Path.Combine(AppPaths.MachineStartMenuShortcutsDir, shortcutFilename);
             }
             else
             {
-                fullpath = Path.Combine(AppPaths.UserStartMenuShorcutsDir, shorcutFilename);
+                fullpath = Path.Combine(AppPaths.UserStartMenuShortcutsDir, shortcutFilename);
             }
 
             Log.Information("Checking full path '{ShortcutFullPath}' (machineWide = {machineWide})", fullpath, machineWide);
@@ -148,17 +148,16 @@ namespace DaltaDor.Bootstrapper.Services
         private static string ResolveExeInstallDir(string shortcutPath)
         {
             WshShell shell = new WshShell();
-            IWshShortcut wf = (IWshShortcut)shell.CreateShortcut(shortcutPath);
-            string result = wf.WorkingDirectory;
+            IWshShortcut shortcut = (IWshShortcut)shell.CreateShortcut(shortcutPath);
 
-            return result;
+            return shortcut.WorkingDirectory;
         }
 
-        internal static void Delete(string shorcutFilename)
+        internal static void Delete(string shortcutPath)
         {
-            if (File.Exists(shorcutFilename))
+            if (File.Exists(shortcutPath))
             {
-                File.Delete(shorcutFilename);
+                File.Delete(shortcutPath);
             }
         }
     }

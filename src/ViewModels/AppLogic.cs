@@ -689,7 +689,7 @@ namespace DaltaDor.Bootstrapper.ViewModels
                 if (!token.IsCancellationRequested)
                 {
                     Shortcuts.Create(exeFullPath, Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), shortcutFilename);
-                    Shortcuts.Create(exeFullPath, AppPaths.UserStartMenuShorcutsDir, shortcutFilename);
+                    Shortcuts.Create(exeFullPath, AppPaths.UserStartMenuShortcutsDir, shortcutFilename);
                 }
             }
             finally
