@@ -133,11 +133,11 @@ namespace DaltaDor.Bootstrapper.Services
 
                                 try
                                 {
-                                    var startTime = Stopwatch.StartNew();
+                                    var stopwatch = Stopwatch.StartNew();
                                     Installer.InstallProduct(fullPackagePath, properties);
-                                    startTime.Stop();
+                                    stopwatch.Stop();
 
-                                    Log.Information("MsiLauncher: InstallProduct returned after {Elapsed}ms, checking completion status...", startTime.ElapsedMilliseconds);
+                                    Log.Information("MsiLauncher: InstallProduct returned after {Elapsed}ms, checking completion status...", stopwatch.ElapsedMilliseconds);
 
                                     // Wait for the UI handler to indicate completion
                                     if (!uiHandler.WaitForCompletion(timeout))
@@ -264,7 +264,7 @@ namespace DaltaDor.Bootstrapper.Services
                         return null;
                     }
 
-                    return Guid.TryParse(value, out var productCode) ? productCode : (Guid?)null;
+                    return Guid.TryParse(value, out var productCode) ? productCode : null;
                 }
             }
             catch (Exception e)
