@@ -115,24 +115,24 @@ namespace DaltaDor.Bootstrapper.ViewModels
             var ug = upgradeCode.ToString("B");
             var sb = new StringBuilder(39);
             int index = 0;
-            int c;
+            int returnCode;
 
             while (true)
             {
                 sb.Clear();
-                c = MsiEnumRelatedProducts(ug, 0, index, sb);
+                returnCode = MsiEnumRelatedProducts(ug, 0, index, sb);
 
-                if (c != success)
+                if (returnCode != success)
                     break;
 
-                if (Guid.TryParse(sb.ToString(), out var g) && g != Guid.Empty)
-                    yield return g;
+                if (Guid.TryParse(sb.ToString(), out var productCode) && productCode != Guid.Empty)
+                    yield return productCode;
 
                 index++;
             }
 
-            if (c != errorNoMoreItems)
-                throw new InvalidOperationException($"MsiEnumRelatedProducts a échoué avec le code {c} (index={index}).");
+            if (returnCode != errorNoMoreItems)
+                throw new InvalidOperationException($"MsiEnumRelatedProducts a échoué avec le code {returnCode} (index={index}).");
         }
     }
 }
