@@ -217,7 +217,7 @@ namespace DaltaDor.Bootstrapper.ViewModels
 
                     // On calcule le nombre de phases que l'on doit y passer pour aller jusqu'au complet lancement du produit
                     this.PhasesCount = ((this.mainPackage.Deps.Count + 1) * 2);
-                    this.phaseLength = Convert.ToInt32(80 / this.PhasesCount);
+                    this.phaseLength = 80 / this.PhasesCount;
                     this.CurrentPhase = 0;
                     this.view.TotalPercent = globalProgressMargin;
 
@@ -453,9 +453,9 @@ namespace DaltaDor.Bootstrapper.ViewModels
             this.view.UserMessage = "[" + DisplayName(productCode) + "] " + Languages.Deploying + "...";
             this.view.StepPercent = 1;
             var deployer = new Deployer();
-            string localDeployFilePath = fileToDeploy.Substring(fileToDeploy.LastIndexOf('.') + 1).ToLower();
-            Log.Information("[" + productName + "] Deploying format '" + localDeployFilePath + "'");
-            switch (localDeployFilePath)
+            string fileFormat = fileToDeploy.Substring(fileToDeploy.LastIndexOf('.') + 1).ToLower();
+            Log.Information("[" + productName + "] Deploying format '" + fileFormat + "'");
+            switch (fileFormat)
             {
                 case "msi":
                 case "exe":
