@@ -23,7 +23,7 @@ namespace DaltaDor.Bootstrapper.Services
             shortcut.WorkingDirectory = targetDirectory;
             // The icon is taken from the target's own folder, so daltador.ico must ship beside the
             // executable.
-            shortcut.IconLocation = Path.Combine(targetDirectory, "daltador.ico");
+            shortcut.IconLocation = Path.Combine(targetDirectory, AppPaths.IconName);
 
             shortcut.Save();
         }

@@ -697,7 +697,7 @@ namespace DaltaDor.Bootstrapper.ViewModels
                 var myFullProgramPath = ProgramHelper.FullExecutablePath;
                 var regListedInstallPath = Path.Combine(appTargetDir, Path.GetFileName(myFullProgramPath));
                 File.Copy(myFullProgramPath, regListedInstallPath, true);
-                var iconPath = Path.Combine(appTargetDir, "daltador.ico");
+                var iconPath = Path.Combine(appTargetDir, AppPaths.IconName);
                 InstallRegistry.RegisterInstalledApp(appProductname, appTargetDir, regListedInstallPath, iconPath, isUserAdmin ? Registry.LocalMachine : Registry.CurrentUser, version);
             }
         }
