@@ -90,8 +90,8 @@ public static class ProgramHelper
 
 	public static Task RunWithoutUiAsync(InstallingApp installingApp, BsOptions options)
 	{
-		var o = new AppLogic(new NoView(), installingApp, options);
-		return o.StartInstallProcessAsync();
+		var appLogic = new AppLogic(new NoView(), installingApp, options);
+		return appLogic.StartInstallProcessAsync();
 	}
 
 	public static void InitializeLogs(string programName, bool isElevated = true)
@@ -103,7 +103,7 @@ public static class ProgramHelper
 				Environment.GetFolderPath(isElevated ? Environment.SpecialFolder.CommonApplicationData : Environment.SpecialFolder.ApplicationData), 
 					"IT Remote"), "Logs");
 		Directory.CreateDirectory(logsFolder);
-		var fn = Path.Combine(logsFolder, programName + "-bs.log");
+		var logFileName = Path.Combine(logsFolder, programName + "-bs.log");
 
 		var config = new NLog.Config.LoggingConfiguration();
 
@@ -111,7 +111,7 @@ public static class ProgramHelper
 		// suffix.
 		var logfile = new FileTarget("file")
 		{
-			FileName = fn,
+			FileName = logFileName,
 			Layout = "${longdate} [${level:uppercase=true}] ${message}${onexception:inner=${newline}${exception:format=tostring}}",
 			ArchiveFileName = Path.Combine(logsFolder, programName + "-bs.log"),
 			ArchiveEvery = FileArchivePeriod.Day,
