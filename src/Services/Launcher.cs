@@ -6,9 +6,8 @@ namespace DaltaDor.Bootstrapper.Services
 
     public static class Launcher
     {
-        internal static ProcessStartInfo PrepareExeInstall(string installPath, string args)
+        internal static ProcessStartInfo PrepareExeInstall(string exePath, string args)
         {
-            string exePath = installPath;
             string arguments = args ?? string.Empty;
 
             Log.Information("Preparing to execute:\n{command} {arguments}", exePath, arguments);
